@@ -430,6 +430,14 @@ namespace StreamDockWinUI
             }
         }
 
+        private async void DeckButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is FrameworkElement fe && fe.DataContext is ButtonModel btn && this.DataContext is MainViewModel vm)
+            {
+                await vm.ClickButtonAsync(btn);
+            }
+        }
+
         private void Button_PreviewDragOver(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent("StreamDockButton"))
