@@ -267,13 +267,14 @@ namespace StreamDockWinUI.Services
                     // Mutear el primer micro/audio de escritorio de entrada
                     var listResp = await SendRequestAsync(ws, "GetInputList", "req-inputs-mute", null, cts.Token);
                     var inputsArray = listResp?["responseData"]?["inputs"] as JArray;
-                    // The first input whose kind contains "wasapi" or "audio" is preferred.
-                    // Failing that, the first input of any kind is used. Only an empty or missing
-                    // list gives the failure below.
+                    // The first input whose kind contains "wasapi", "audio" or "pulse" is
+                    // preferred. Failing that, the first input of any kind is used. Only an empty
+                    // or missing list gives the failure below.
                     var target = inputsArray?.FirstOrDefault(i =>
                     {
                         var k = i["unversionedInputKind"]?.ToString() ?? i["inputKind"]?.ToString() ?? "";
-                        return k.Contains("wasapi", StringComparison.OrdinalIgnoreCase) || k.Contains("audio", StringComparison.OrdinalIgnoreCase);
+                        return k.Contains("wasapi", StringComparison.OrdinalIgnoreCase) || k.Contains("audio", StringComparison.OrdinalIgnoreCase) ||
+                               k.Contains("pulse", StringComparison.OrdinalIgnoreCase);
                     }) ?? inputsArray?.FirstOrDefault();
 
                     var inputName = target?["inputName"]?.ToString();
