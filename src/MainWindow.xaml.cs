@@ -427,6 +427,9 @@ namespace StreamDockWinUI
             {
                 _moveTriggeredOnCurrentHold = false;
                 e.Handled = true; // Evita que se procese el clic tras activar el modo mover
+                // A handled release also skips the button's own release of the mouse capture it
+                // took on the press, which would send the next click to this button.
+                (sender as UIElement)?.ReleaseMouseCapture();
             }
         }
 
