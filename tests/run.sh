@@ -34,11 +34,12 @@ HOME="$home" XDG_CONFIG_HOME="$home/.config" DISPLAY="$display" \
     obs --minimize-to-tray --disable-updater --disable-shutdown-check > "$home/obs.log" 2>&1 &
 obs_pid=$!
 
+listening() { (exec 3<> "/dev/tcp/127.0.0.1/$port") 2> /dev/null; }
 for _ in $(seq 1 60); do
-    if (exec 3<> "/dev/tcp/127.0.0.1/$port") 2> /dev/null; then break; fi
+    if listening; then break; fi
     sleep 1
 done
-if ! (exec 3<> "/dev/tcp/127.0.0.1/$port") 2> /dev/null; then
+if ! listening; then
     echo "OBS did not open its WebSocket port $port" >&2
     tail -n 40 "$home/obs.log" >&2
     exit 1
