@@ -1,7 +1,11 @@
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using StreamDockWinUI.Services;
 using Xunit;
 
@@ -19,6 +23,27 @@ namespace StreamDockWinUI.Tests
 
         private static Task<(bool Success, string Message)> Execute(string actionValue) =>
             ObsWebSocketClient.ExecuteActionAsync(Host, Port, Password, actionValue);
+
+        /// <summary>
+        /// Waits up to 2 s for OBS to report the recording as running or stopped, and tells whether
+        /// it did. Asks through the client's own handshake and request code.
+        /// </summary>
+        private static async Task<bool> RecordingBecomes(bool active)
+        {
+            using var ws = new ClientWebSocket();
+            await ws.ConnectAsync(new System.Uri($"ws://{Host}:{Port}"), CancellationToken.None);
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            await (Task)typeof(ObsWebSocketClient).GetMethod("AuthenticateHandshakeAsync", flags)!
+                .Invoke(null, new object[] { ws, Password, CancellationToken.None })!;
+            for (int i = 0; i < 20; i++)
+            {
+                var reply = await (Task<JObject?>)typeof(ObsWebSocketClient).GetMethod("SendRequestAsync", flags)!
+                    .Invoke(null, new object?[] { ws, "GetRecordStatus", $"req-status-{i}", null, CancellationToken.None })!;
+                if (reply!["responseData"]!["outputActive"]!.Value<bool>() == active) return true;
+                await Task.Delay(100);
+            }
+            return false;
+        }
 
         [Fact]
         public async Task Scan_ListsScenesTheirSourcesAndTheAudioInput()
@@ -71,8 +96,13 @@ namespace StreamDockWinUI.Tests
         [Fact]
         public async Task RecordAndStreamActions_AreSent()
         {
-            Assert.Equal((true, "Grabación alternada en OBS"), await Execute("START_RECORD"));
+            Assert.Equal((true, "Grabación iniciada en OBS"), await Execute("START_RECORD"));
+            Assert.True(await RecordingBecomes(true));
+            // A second start leaves the recording running.
+            Assert.Equal((true, "Grabación iniciada en OBS"), await Execute("START_RECORD"));
+            Assert.False(await RecordingBecomes(false));
             Assert.Equal((true, "Grabación detenida en OBS"), await Execute("STOP_RECORD"));
+            Assert.True(await RecordingBecomes(false));
             Assert.Equal((true, "Stream alternado en OBS"), await Execute("TOGGLE_STREAM"));
             Assert.Equal((true, "Stream detenido en OBS"), await Execute("STOP_STREAM"));
         }

@@ -227,13 +227,14 @@ namespace StreamDockWinUI.Services
                 if (!authResult.Success)
                     return (false, authResult.ErrorMessage);
 
-                // START_RECORD sends ToggleRecord just like TOGGLE_RECORD, so it stops a recording
-                // already in progress. START_STREAM behaves the same way.
+                // START_RECORD and START_STREAM send a start request, which leaves an output that
+                // is already running as it is; the TOGGLE_ actions stop it.
                 if (actionValue.Equals("START_RECORD", StringComparison.OrdinalIgnoreCase) || actionValue.Equals("TOGGLE_RECORD", StringComparison.OrdinalIgnoreCase))
                 {
-                    await SendRequestAsync(ws, "ToggleRecord", "req-rec", null, cts.Token);
+                    var start = actionValue.Equals("START_RECORD", StringComparison.OrdinalIgnoreCase);
+                    await SendRequestAsync(ws, start ? "StartRecord" : "ToggleRecord", "req-rec", null, cts.Token);
                     await CloseQuietlyAsync(ws);
-                    return (true, "Grabación alternada en OBS");
+                    return (true, start ? "Grabación iniciada en OBS" : "Grabación alternada en OBS");
                 }
                 else if (actionValue.Equals("STOP_RECORD", StringComparison.OrdinalIgnoreCase))
                 {
@@ -243,9 +244,10 @@ namespace StreamDockWinUI.Services
                 }
                 else if (actionValue.Equals("START_STREAM", StringComparison.OrdinalIgnoreCase) || actionValue.Equals("TOGGLE_STREAM", StringComparison.OrdinalIgnoreCase))
                 {
-                    await SendRequestAsync(ws, "ToggleStream", "req-stream", null, cts.Token);
+                    var start = actionValue.Equals("START_STREAM", StringComparison.OrdinalIgnoreCase);
+                    await SendRequestAsync(ws, start ? "StartStream" : "ToggleStream", "req-stream", null, cts.Token);
                     await CloseQuietlyAsync(ws);
-                    return (true, "Stream alternado en OBS");
+                    return (true, start ? "Stream iniciado en OBS" : "Stream alternado en OBS");
                 }
                 else if (actionValue.Equals("STOP_STREAM", StringComparison.OrdinalIgnoreCase))
                 {
