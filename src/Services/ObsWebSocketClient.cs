@@ -270,8 +270,8 @@ namespace StreamDockWinUI.Services
                     var listResp = await SendRequestAsync(ws, "GetInputList", "req-inputs-mute", null, cts.Token);
                     var inputsArray = listResp?["responseData"]?["inputs"] as JArray;
                     // The first input whose kind contains "wasapi", "audio" or "pulse" is
-                    // preferred. Failing that, the first input of any kind is used. Only an empty
-                    // or missing list gives the failure below.
+                    // preferred. Failing that, the first input of any kind is used. An empty or
+                    // missing list, or an input that OBS does not mute, gives the failure below.
                     var target = inputsArray?.FirstOrDefault(i =>
                     {
                         var k = i["unversionedInputKind"]?.ToString() ?? i["inputKind"]?.ToString() ?? "";
@@ -282,9 +282,12 @@ namespace StreamDockWinUI.Services
                     var inputName = target?["inputName"]?.ToString();
                     if (!string.IsNullOrWhiteSpace(inputName))
                     {
-                        await SendRequestAsync(ws, "ToggleInputMute", "req-mute-default", new { inputName = inputName }, cts.Token);
-                        await CloseQuietlyAsync(ws);
-                        return (true, $"Mute alternado para '{inputName}'");
+                        var muteResp = await SendRequestAsync(ws, "ToggleInputMute", "req-mute-default", new { inputName = inputName }, cts.Token);
+                        if (muteResp?["requestStatus"]?["result"]?.Value<bool>() == true)
+                        {
+                            await CloseQuietlyAsync(ws);
+                            return (true, $"Mute alternado para '{inputName}'");
+                        }
                     }
                     await CloseQuietlyAsync(ws);
                     return (false, "No se encontraron entradas de audio en OBS");
@@ -329,8 +332,8 @@ namespace StreamDockWinUI.Services
                     var resp = await SendRequestAsync(ws, "SetCurrentProgramScene", "req-switch-scene", new { sceneName = sceneName }, cts.Token);
                     await CloseQuietlyAsync(ws);
 
-                    // Only this branch checks requestStatus. The other actions report success once
-                    // the request has been sent.
+                    // Only this branch and TOGGLE_MUTE check requestStatus. The other actions report
+                    // success once the request has been sent.
                     if (resp?["requestStatus"]?["result"]?.Value<bool>() == true)
                         return (true, $"Escena cambiada a '{sceneName}'");
                     else
