@@ -33,7 +33,7 @@ namespace StreamDockWinUI.ViewModels
         private string _backgroundColor = "#1E1E2E";
 
         [ObservableProperty]
-        private string _actionType = "KEYBOARD_HOTKEY";
+        private string _actionType = "NONE";
 
         [ObservableProperty]
         private string _actionValue = "CTRL+SHIFT+M";
