@@ -111,7 +111,7 @@ namespace StreamDockWinUI.Services
                                     {
                                         result.Sources.Add(new ObsPresetItem
                                         {
-                                            Title = sourceName ?? "",
+                                            Title = sourceName,
                                             Subtitle = $"Mostrar/Ocultar en escena '{sceneName}'",
                                             ActionValue = $"SOURCE_TOGGLE:{sceneName}|{sourceName}",
                                             IconEmoji = "👁️",
@@ -136,11 +136,10 @@ namespace StreamDockWinUI.Services
                     {
                         foreach (var input in inputsArray)
                         {
-                            var rawKindObj = input["unversionedInputKind"];
                             var inputName = input["inputName"]?.ToString();
                             // unversionedInputKind is preferred, with inputKind as the fallback.
                             // When neither is present the kind is empty and matches no audio test.
-                            var kind = rawKindObj?.ToString() ?? input["inputKind"]?.ToString() ?? "";
+                            var kind = input["unversionedInputKind"]?.ToString() ?? input["inputKind"]?.ToString() ?? "";
 
                             if (string.IsNullOrWhiteSpace(inputName)) continue;
 
@@ -173,12 +172,12 @@ namespace StreamDockWinUI.Services
                                 {
                                     result.Sources.Add(new ObsPresetItem
                                     {
-                                        Title = inputName ?? "",
+                                        Title = inputName,
                                         Subtitle = $"Fuente ({kind})",
                                         ActionValue = $"SOURCE_TOGGLE:{defaultScene}|{inputName}",
                                         IconEmoji = "🧩",
                                         AccentColor = "#CBA6F7",
-                                        ButtonLabel = inputName ?? "",
+                                        ButtonLabel = inputName,
                                         ButtonIconName = "tv",
                                         ButtonBgColor = "#8E44AD"
                                     });
